@@ -1,0 +1,65 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models;
+using Microsoft.Extensions.Configuration;
+
+
+namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Data
+{
+    public class ElasticAdapterDbContext : DbContext
+    {
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            IConfiguration config = new ConfigurationBuilder()
+                .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
+                .AddJsonFile("appsettings.json")
+                .Build();
+
+            var connectionString = config.GetConnectionString("DefaultConnection");
+            optionsBuilder.UseSqlite(connectionString);
+
+
+        }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+
+            modelBuilder.Entity<EventInstance>().ToTable("EventInstances");
+            modelBuilder.Entity<EventInstance>(entity =>
+            {
+                entity.HasKey(e => e.EventInstanceID);
+                entity.Property(e => e.EventCode);
+                entity.Property(e => e.EventTitle);
+                entity.Property(e => e.Description);
+                entity.Property(e => e.SentToOmnia);
+                entity.Property(e => e.EventType);
+                entity.Property(e => e.EventSubType);
+                entity.Property(e => e.X);
+                entity.Property(e => e.Y);
+                entity.Property(e => e.StartTime);
+                entity.Property(e => e.EndTime);
+                entity.Property(e => e.UpdateTime);
+                entity.Property(e => e.Severity);
+                entity.Property(e => e.Status);
+                entity.Property(e => e.JsonMessage);
+               
+                entity.HasMany(e => e.Parameters);
+
+            });
+
+            modelBuilder.Entity<EventParameter>().ToTable("EventParameters");
+            modelBuilder.Entity<EventParameter>(entity =>
+            {
+                entity.HasKey(e => new { e.EventInstanceID, e.Key });
+                entity.Property(e => e.Key);
+                entity.Property(e => e.Value);
+                entity.Property(e => e.EventInstanceID);
+
+                entity.HasOne(e => e.EventInstance);
+
+            });
+
+            base.OnModelCreating(modelBuilder);
+        }
+    }
+}
