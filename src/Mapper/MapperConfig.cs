@@ -103,7 +103,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Mapper
 				.ForMember(m => m.ValidityDuration, opt => opt.MapFrom(src => config.DenmConfig.ValidityDuration <= 0 ? 600 : config.DenmConfig.ValidityDuration));
 		}
 
-		private ICollection<EventParameter> MapParameters(string eventInstanceID, Data data)
+		private ICollection<EventParameter> MapParameters(string eventInstanceID, Models.Data data)
 		{
 			var eventParameters = new List<EventParameter>();
 
