@@ -34,7 +34,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models
     public class EventInstanceEventArgs : Libs.PubSub.MessageBaseEventArgs<EventInstance>
     {
         public EventInstanceEventArgs(EventInstance value)
-           => Value = value;
+           => Value = Message = value;
 
         public EventInstance Value { get; }
     }
