@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Braroro.Elvovia.Libs.DependencyInjection;
+using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 
@@ -63,9 +64,19 @@ namespace Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting
     {
         private Timer timer;
 
-        // Calls OnTimerElapsed at once, then every period (milliseconds).
+        // Calls OnTimerElapsed at once, then every period (milliseconds); a failed call is logged.
         protected void StartTimer(int period)
-            => timer = new Timer(OnTimerElapsed, null, 0, period);
+            => timer = new Timer(state =>
+            {
+                try
+                {
+                    OnTimerElapsed(state);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn($"{GetType().Name} timer failed", ex);
+                }
+            }, null, 0, period);
 
         protected virtual void OnTimerElapsed(object state) { }
 
