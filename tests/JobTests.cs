@@ -91,7 +91,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Tests
             alert["description"] = "Accident cleared";
             alert["data"] = new JObject { ["finalFrame"] = "480" };
             service.Publish(alert);
-            WaitFor(() => Event(id).EventCode != first.EventCode);
+            WaitFor(() => Event(id).EventCode is { } code && code != first.EventCode);
 
             Assert.Single(Resolve<IRepository<EventInstance>>().GetAll(), e => e.EventInstanceID == id);
             Assert.Equal("Accident cleared", Event(id).Description);

@@ -16,7 +16,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Tests
         public RuleTests(ServiceFixture service) => this.service = service;
 
         [Fact]
-        public void MissingMappings_AreRecordedAndTheEventStaysUnsentThere()
+        public void NotSent_MissingMappingOrRefusalIsRecordedAndTheEventStaysUnsentThere()
         {
             var weather = service.PublishAndWait(Alert(NewId(), "weather"));
             Assert.Contains(Errors(weather.EventInstanceID), e => e.ErrorMessage == "EventType 'weather' not found in Omnia EventTypeMappings configuration mapping");
@@ -25,17 +25,12 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Tests
             var environment = service.PublishAndWait(Alert(NewId(), "environment"));
             Assert.Contains(Errors(environment.EventInstanceID), e => e.ErrorMessage == "EventType 'environment' not found in Denm EventTypeMappings configuration mapping");
             Assert.Equal((false, false), (environment.SentToOmnia, environment.SentToDenm));
-        }
 
-        [Fact]
-        public void Omnia_RefusedEventIsRecordedAndStaysUnsent()
-        {
             var alert = Alert(NewId());
             alert["validFrom"] = "soon";
-            var stored = service.PublishAndWait(alert);
-
-            Assert.False(stored.SentToOmnia);
-            Assert.Contains(Errors(stored.EventInstanceID), e => e.ErrorMessage == $"Event '{stored.EventInstanceID}' not sent to Omnia. StartTime is missing");
+            var refused = service.PublishAndWait(alert);
+            Assert.Contains(Errors(refused.EventInstanceID), e => e.ErrorMessage == $"Event '{refused.EventInstanceID}' not sent to Omnia. StartTime is missing");
+            Assert.Equal((false, true), (refused.SentToOmnia, refused.SentToDenm));
         }
 
         [Fact]

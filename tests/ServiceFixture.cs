@@ -55,12 +55,12 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Tests
 
         public void Publish(JObject alert) => mqtt.Publish("elastic/alerts", Encoding.UTF8.GetBytes(alert.ToString()));
 
-        // Publishes the alert and waits until the program has stored and sent it.
+        // Publishes the alert and waits until the program has stored it and DENM has taken it or failed.
         public EventInstance PublishAndWait(JObject alert)
         {
             var id = (string)alert["id"];
             Publish(alert);
-            WaitFor(() => Event(id) is { } stored && (stored.SentToDenm || Errors(id).Any()));
+            WaitFor(() => Event(id) is { } stored && (stored.SentToDenm || Errors(id).Any(e => e.ErrorMessage.Contains("Denm"))));
             Thread.Sleep(300);
             return Event(id);
         }
