@@ -9,15 +9,11 @@ namespace Braroro.Elvovia.TC.Libs.Mapping.AutoMapper
 {
     public abstract class MapperConfigBase : Profile, IMapperConfig
     {
-        private bool registered;
-
         protected abstract void OnRegisterMappings();
 
         internal Profile Register()
         {
-            if (!registered)
-                OnRegisterMappings();
-            registered = true;
+            OnRegisterMappings();
             return this;
         }
     }
