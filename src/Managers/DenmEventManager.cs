@@ -325,10 +325,11 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                     }
                     catch(Exception ex)
                     {
-                        // An unreadable or undeserializable body, or a null response, only writes
-                        // a debug log, and result stays false. If LogError throws instead, result
-                        // keeps the value chosen above.
+                        // An unreadable or undeserializable body, or a null response, is recorded
+                        // too, and result stays false. If LogError throws instead, it is tried once
+                        // more here, and its exception reaches SendEvent's catch blocks.
                         Logger.Debug("Error on Send Event To Denm", ex);
+                        await LogError(eventInstance, $"Send Denm - Error with code {response.StatusCode}. Msg: {ex.Message}");
                     }
 
                     break;

@@ -18,7 +18,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.PubSub
             => this.serializer.SerializeBytes(message);
         protected override EventMessage OnDeserialize(byte[] message) {
             EventMessage evt = this.serializer.Deserialize<EventMessage>(message);
-            evt.JsonMessage = Encoding.UTF8.GetString(message);
+            if (evt != null)
+                evt.JsonMessage = Encoding.UTF8.GetString(message);
 
             return evt;
         }
