@@ -48,7 +48,6 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter
             RegisterType<IMqttClient, MqttClient>();
             RegisterType<IElasticEventBroker, ElasticEventBroker>(() => GetBrokerParams(Resolve<IElasticConfig>().ElasticMqttClient));
             RegisterType<IDenmEventBroker, DenmEventBroker>(() => GetBrokerParams(Resolve<IElasticConfig>().DenmMqttClient));
-            RegisterType<IMqttClient, MqttClient>();
 
             // Services (hosted services)
             this.RegisterService<MessageService>();
