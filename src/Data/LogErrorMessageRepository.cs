@@ -95,7 +95,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Data
                 var result = context.Set<TEntity>().ToArray();
 
                 {
-                    context.RemoveRange((IEnumerable<object>)result);
+                    context.RemoveRange(result);
                     context.SaveChanges();
                 }
                 return result;
