@@ -202,8 +202,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
         {
             // A missing DenmConfig throws MappingException here, before any field of the event is
             // written.
-            int informationQuality = (config.DenmConfig ?? throw new MappingException("InformationQuality is null in Denm configuration")).InformationQuality;
-            eventInstance.DenmInformationQuality = informationQuality;
+            eventInstance.DenmInformationQuality = (config.DenmConfig ?? throw new MappingException("InformationQuality is null in Denm configuration")).InformationQuality;
 
             // Takes the first entry whose ElasticValue equals the event's ElasticType, so later
             // duplicates are ignored. With no match it throws, and DenmEventSubType is then left
